@@ -144,4 +144,12 @@ public class CollectorTests(RunningCollector c) : IClassFixture<RunningCollector
         Assert.Equal(HttpStatusCode.Unauthorized, await Post(c.A, "wrong"));
         Assert.Equal(HttpStatusCode.ServiceUnavailable, await Post(c.B, RunningCollector.Token));
     }
+
+    [Fact]
+    public async Task Dashboard_page_is_served()
+    {
+        var resp = await c.Http.GetAsync("");
+        Assert.Equal("text/html", resp.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("/api/control", await resp.Content.ReadAsStringAsync());
+    }
 }
