@@ -45,7 +45,8 @@ internal static class Program
     private static async Task ListenSiteAsync(SiteConfig site)
     {
         var listener = new TcpListener(IPAddress.Any, site.Port);
-        listener.Start();
+        try { listener.Start(); }
+        catch (Exception ex) { LogErr($"[{site.Name}] TCP 포트 {site.Port} 수신 시작 실패: {ex.Message}"); return; }
 
         while (true)
         {

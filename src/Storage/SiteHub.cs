@@ -13,7 +13,7 @@ public sealed class SiteHub
     private readonly ConcurrentDictionary<string, DateTime> _lastSeenUtc = new();
 
     public void SetSocket(string site, NetworkStream s) => _sockets[site] = s;
-    public void RemoveSocket(string site, NetworkStream s) { if (_sockets.TryGetValue(site, out var cur) && ReferenceEquals(cur, s)) _sockets.TryRemove(site, out _); }
+    public void RemoveSocket(string site, NetworkStream s) => _sockets.TryRemove(new KeyValuePair<string, NetworkStream>(site, s));
 
     public void SetStatus(string site, StatusRecord rec) { _last[site] = rec; _lastSeenUtc[site] = DateTime.UtcNow; }
     public StatusRecord? GetStatus(string site) => _last.TryGetValue(site, out var r) ? r : null;

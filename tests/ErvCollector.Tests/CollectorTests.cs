@@ -8,12 +8,13 @@ using ErvProtocol;
 namespace ErvCollector.Tests;
 
 /// <summary>Runs the built collector as its own process with two sites and an Influx endpoint of the test's own,
-/// and sends two STATUS frames to site A as its unit.</summary>
+/// and sends two STATUS frames to site A as its unit. Site C's port is the Influx listener's, so it cannot be bound.</summary>
 public sealed class RunningCollector : IDisposable
 {
     public const string Token = "ctl-token", InfluxToken = "influx-token";
-    public readonly string A = "A" + Guid.NewGuid().ToString("N")[..8], B = "B" + Guid.NewGuid().ToString("N")[..8];
+    public readonly string A = "A" + Guid.NewGuid().ToString("N")[..8], B = "B" + Guid.NewGuid().ToString("N")[..8], C = "C" + Guid.NewGuid().ToString("N")[..8];
     public readonly byte[] First = ProtocolTests.Payload(1), Second = ProtocolTests.Payload(50);
+    public readonly ConcurrentQueue<string> Output = new();
     public readonly ConcurrentQueue<(string Query, string? Auth, string Body)> Writes = new();
     public readonly HttpClient Http;
     public readonly TcpClient Unit;
@@ -41,9 +42,10 @@ public sealed class RunningCollector : IDisposable
         {
             Influx = new { Url = $"http://127.0.0.1:{influx}", Org = "o", Bucket = "b", Token = InfluxToken },
             Http = new { Prefix = $"http://127.0.0.1:{http}/", Token },
-            Sites = new[] { new { Name = A, Port = portA }, new { Name = B, Port = portB } }
+            Sites = new[] { new { Name = A, Port = portA }, new { Name = B, Port = portB }, new { Name = C, Port = influx } }
         }));
         _proc = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ErvCollector.dll")) { WorkingDirectory = dir, RedirectStandardOutput = true })!;
+        _proc.OutputDataReceived += (_, e) => { if (e.Data != null) Output.Enqueue(e.Data); };
         _proc.BeginOutputReadLine();
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{http}/"), Timeout = TimeSpan.FromSeconds(10) };
         TcpClient? unit = null;
@@ -143,6 +145,9 @@ public class CollectorTests(RunningCollector c) : IClassFixture<RunningCollector
         Assert.Equal(HttpStatusCode.Unauthorized, await Post(c.A, "wrong"));
         Assert.Equal(HttpStatusCode.ServiceUnavailable, await Post(c.B, RunningCollector.Token));
     }
+
+    [Fact]
+    public Task Start_logs_a_site_port_that_cannot_be_bound() => RunningCollector.Until(() => Task.FromResult(c.Output.Any(l => l.Contains($"ERR [{c.C}]"))));
 
     [Fact]
     public async Task Dashboard_page_is_served()
