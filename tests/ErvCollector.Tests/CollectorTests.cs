@@ -7,7 +7,7 @@ using ErvProtocol;
 
 namespace ErvCollector.Tests;
 
-/// <summary>Runs the built collector as its own process with two sites and an Influx endpoint of the test's own,
+/// <summary>Runs the built collector as its own process with three sites and an Influx endpoint of the test's own,
 /// and sends two STATUS frames to site A as its unit. Site C's port is the Influx listener's, so it cannot be bound.</summary>
 public sealed class RunningCollector : IDisposable
 {
