@@ -121,7 +121,7 @@ public sealed class HistoryDb : IDisposable
             // 1) 시간순 샘플 행 + id 매핑 수집
             var ids = new List<long>();
             var rows = new List<string>();               // 행 문자열 (rooms[ 까지)
-            var roomsByIds = new Dictionary<long, int>();// id -> rows index
+            var rowIndexById = new Dictionary<long, int>();// id -> rows index
             using (var c = _conn.CreateCommand())
             {
                 c.CommandText = @"SELECT id,time,power,runmode,automode,fanmode,sleep,cook,recover,hystpreset FROM sample WHERE site=$s AND time>=$a AND time<$b ORDER BY id ASC;";
@@ -147,7 +147,7 @@ public sealed class HistoryDb : IDisposable
                        .Append(",\"rooms\":[");
                     // Maps a sample id to its row index so room rows read in step 2 can be matched
                     // to a sample of this site and day.
-                    roomsByIds[id] = rows.Count;
+                    rowIndexById[id] = rows.Count;
                     rows.Add(row.ToString());
                     ids.Add(id);
                 }
@@ -168,7 +168,7 @@ public sealed class HistoryDb : IDisposable
                 while (r.Read())
                 {
                     long id = r.GetInt64(0);
-                    if (!roomsByIds.ContainsKey(id)) continue;
+                    if (!rowIndexById.ContainsKey(id)) continue;
                     if (!rooms.TryGetValue(id, out var list)) { list = new List<string>(); rooms[id] = list; }
                     list.Add("{\"damper_sa\":" + r.GetInt32(1) +
                              ",\"damper_ra\":" + r.GetInt32(2) +
