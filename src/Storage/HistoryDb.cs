@@ -210,7 +210,7 @@ public sealed class HistoryDb : IDisposable
                 using var reader = c.ExecuteReader();
                 while (reader.Read())
                 {
-                    var t = new DateTime(reader.GetInt64(0) * 864000000000L);
+                    var t = new DateTime(reader.GetInt64(0) * TimeSpan.TicksPerDay);
                     days.Add("\"" + t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "\"");
                 }
                 return "[" + string.Join(",", days) + "]";
