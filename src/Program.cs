@@ -17,7 +17,7 @@ internal static class Program
     {
         _cfg = Config.Load("appsettings.json");
         _influx = new InfluxLineWriter(_cfg.Influx.Url, _cfg.Influx.Org, _cfg.Influx.Bucket, _cfg.Influx.Token);
-        _influx.OnError += m => LogErr(m);
+        _influx.OnError += LogErr;
         _hub = new SiteHub();
         _hub.Log += LogErr;
         _history = new HistoryDb(Path.Combine(AppContext.BaseDirectory, "erv_history.db"));
